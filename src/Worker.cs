@@ -248,7 +248,7 @@ namespace HeliosInstaller.Worker
         {
             try
             {
-                using (StreamWriter writer = new StreamWriter(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + "\\" + ProductName + ".url"))
+                using (StreamWriter writer = new StreamWriter(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), ProductName + ".url")))
                 {
                     string appPath = Path.Combine(FullPath, AppExeName);
 
