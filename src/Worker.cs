@@ -211,7 +211,7 @@ namespace HeliosInstaller.Worker
                 foreach (string arq in Directory.GetFiles(dir))
                 {
                     bpreserve = false;
-                    Filename = arq.Substring(arq.LastIndexOf("\\") + 1);
+                    Filename = Path.GetFileName(arq);
                     foreach (string f in FilesToPreserve)
                     {
                         if (Filename == f)
