@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
 using System.Threading;
 using Xunit;
 
@@ -74,6 +76,15 @@ namespace HeliosInstaller.Worker.Tests
             new Worker().CloseApp();
 
             Assert.True(app.WaitForExit(5000));
+        }
+
+        [Fact]
+        public void IsInternetConnectedAnswersFromTheNetworkInterfaces()
+        {
+            bool online = NetworkInterface.GetAllNetworkInterfaces().Any(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.OperationalStatus == OperationalStatus.Up);
+
+            Assert.True(online);
+            Assert.Equal(online, Worker.IsInternetConnected());
         }
     }
 }
