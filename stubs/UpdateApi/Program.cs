@@ -58,8 +58,8 @@ namespace UpdateApi
             using (HttpListenerResponse response = context.Response)
             {
                 string path = context.Request.Url.AbsolutePath.Substring(new Uri(prefix).AbsolutePath.Length);
-                string newest = Directory.GetFiles(releasesFolder).Where(f => ReleaseVersion(f) != null).OrderBy(ReleaseVersion).LastOrDefault();
-                if (path == "public/products/hde/softwares" && newest != null)
+                string newest = path != "public/products/hde/softwares" ? null : Directory.GetFiles(releasesFolder).Where(f => ReleaseVersion(f) != null).OrderBy(ReleaseVersion).LastOrDefault();
+                if (newest != null)
                 {
                     string name = Path.GetFileName(newest);
                     var software = new HwsProductSoftware { Product = "HDE", VersionLst = ReleaseVersion(newest).ToString(), Url = prefix + name };
