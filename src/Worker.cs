@@ -77,8 +77,7 @@ namespace HeliosInstaller.Worker
         {
             try
             {                
-                await Task.Run(() => { DownloadFile(filename, url); });
-                return true;
+                return await Task.Run(() => DownloadFile(filename, url));
             }
             catch(Exception e)
             {
@@ -87,15 +86,17 @@ namespace HeliosInstaller.Worker
             }
         }
 
-        public void DownloadFile(string filename, string url)
+        public bool DownloadFile(string filename, string url)
         {
             try
             {
                 HttpWebRequest ReqFile = (HttpWebRequest)WebRequest.Create(url);
 
-                long fileSize = ReqFile.GetResponse().ContentLength;
+                using WebResponse rsp = ReqFile.GetResponse();
 
-                Stream rspStream = ReqFile.GetResponse().GetResponseStream();
+                long fileSize = rsp.ContentLength;
+
+                using Stream rspStream = rsp.GetResponseStream();
 
                 if (!Directory.Exists(FullPath))
                     Directory.CreateDirectory(FullPath);
@@ -105,7 +106,7 @@ namespace HeliosInstaller.Worker
                 if (File.Exists(FileToSave))
                     File.Delete(FileToSave);
 
-                Stream file = File.Create(FileToSave);
+                using Stream file = File.Create(FileToSave);
 
                 LogEvent?.Invoke(ResStrings.GetString(ResStrings.baixando_arquivos));
                 SetProgressInfo?.Invoke(string.Format(ResStrings.GetString(ResStrings.baixando_porcentagem), filename), Convert.ToInt32(fileSize / 1000));
@@ -129,28 +130,34 @@ namespace HeliosInstaller.Worker
                 if (bCancel)
                 {
                     DeletarArquivo(FileToSave);
-                    return;
+                    return false;
                 }
 
                 string[] FilesToPreserve = new string[] { filename, "HeliosInstaller.exe", "HeliosInstaller.resources.dll", "HeliosUpdate.exe", "Helios.Settings.xml", "Helios.Settings.json" };
+
+                bool installed = false;
 
                 if (LimparDiretorio(FullPath, FilesToPreserve))
                 {
                     if (ExtrairArquivo(FileToSave, FullPath))
                     {
                         DeletarArquivo(FileToSave);
+                        installed = true;
                     }
                 }
 
                 SetProgressInfo?.Invoke("", 0);
+                return installed;
             }
             catch (System.Security.SecurityException erro1)
             {
                 LogEvent?.Invoke(erro1.Message);
+                return false;
             }          
             catch (Exception erro)
             {
                 LogEvent?.Invoke(erro.Message);
+                return false;
             }
         }
 

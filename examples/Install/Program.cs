@@ -37,7 +37,8 @@ namespace Install
             Console.WriteLine("Versão " + update.VersionLst + ": " + update.Url);
 
             worker.CloseApp();
-            await worker.StartDownload(Path.GetFileName(new Uri(update.Url).LocalPath), update.Url);
+            if (!await worker.StartDownload(Path.GetFileName(new Uri(update.Url).LocalPath), update.Url))
+                return 1;
             worker.AddShortcutToDesktop();
             worker.StartApp();
             return 0;

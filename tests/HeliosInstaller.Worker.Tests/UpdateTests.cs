@@ -86,7 +86,7 @@ namespace HeliosInstaller.Worker.Tests
             worker.bCancel = true;
             using (StartApi())
             {
-                await worker.StartDownload("HDE-1.2.zip", prefix + "HDE-1.2.zip");
+                Assert.False(await worker.StartDownload("HDE-1.2.zip", prefix + "HDE-1.2.zip"));
             }
 
             Assert.False(File.Exists(Path.Combine(install, "HDE-1.2.zip")));
@@ -98,11 +98,44 @@ namespace HeliosInstaller.Worker.Tests
         {
             using (StartApi())
             {
-                await worker.StartDownload("HDE-9.9.zip", prefix + "HDE-9.9.zip");
+                Assert.False(await worker.StartDownload("HDE-9.9.zip", prefix + "HDE-9.9.zip"));
             }
 
             Assert.Contains(logs, log => log.Contains("404"));
             Assert.Equal(3, Directory.GetFileSystemEntries(install).Length);
+        }
+
+        [Fact]
+        public async Task StartDownloadFailsWhenTheReleaseDoesNotExtract()
+        {
+            string releases = Directory.CreateTempSubdirectory("releases").FullName;
+            File.WriteAllText(Path.Combine(releases, "HDE-1.3.zip"), "não é zip");
+            using (UpdateApiServer.Start(releases, prefix))
+            {
+                Assert.False(await worker.StartDownload("HDE-1.3.zip", prefix + "HDE-1.3.zip"));
+            }
+
+            Assert.True(File.Exists(Path.Combine(install, "HDE-1.3.zip")));
+        }
+
+        [Fact]
+        public async Task StartDownloadFailsAndClosesTheFileWhenTheConnectionDrops()
+        {
+            using (var api = new HttpListener())
+            {
+                api.Prefixes.Add(prefix);
+                api.Start();
+                _ = api.GetContextAsync().ContinueWith(context =>
+                {
+                    context.Result.Response.ContentLength64 = 9000;
+                    context.Result.Response.OutputStream.Write(new byte[3000]);
+                    context.Result.Response.Abort();
+                });
+
+                Assert.False(await worker.StartDownload("HDE-1.2.zip", prefix + "HDE-1.2.zip"));
+            }
+
+            File.OpenWrite(Path.Combine(install, "HDE-1.2.zip")).Dispose();
         }
     }
 }
