@@ -149,9 +149,9 @@ namespace HeliosInstaller.Worker
                 SetProgressInfo?.Invoke("", 0);
                 return installed;
             }
-            catch (System.Security.SecurityException erro1)
+            catch (System.Security.SecurityException erro)
             {
-                LogEvent?.Invoke(erro1.Message);
+                LogEvent?.Invoke(erro.Message);
                 return false;
             }          
             catch (Exception erro)
@@ -187,7 +187,7 @@ namespace HeliosInstaller.Worker
             }
             catch (Exception e)
             {
-                LogEvent?.Invoke(string.Format(ResStrings.GetString(ResStrings.excluindo_excecao), (e.Message)));
+                LogEvent?.Invoke(string.Format(ResStrings.GetString(ResStrings.excluindo_excecao), e.Message));
             }
         }
 
